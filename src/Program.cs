@@ -38,8 +38,7 @@ static class Program {
                 // folder. Malformed input returns 2, not 1.
                 if (args.Length != 3 || args[0] != "--smoke-test" || string.IsNullOrEmpty(Environment.GetEnvironmentVariable("CRM_DATA_DIR"))) return 2;
                 SmokeReport = Path.GetFullPath(args[1]);
-                Port = int.Parse(args[2]);
-                if (Port < 1024 || Port > 65535) return 2;
+                if (!int.TryParse(args[2], out Port) || Port < 1024 || Port > 65535) return 2;
             }
             string configFile = Path.Combine(SystemDir, "company-server.txt");
             string cloud = Environment.GetEnvironmentVariable("SH_CRM_SERVER_URL");

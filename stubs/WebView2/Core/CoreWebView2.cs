@@ -202,16 +202,18 @@ namespace Microsoft.Web.WebView2.Core
         /// <summary>The user follows a link: a user-initiated navigation.</summary>
         public Task<CoreWebView2NavigationStartingEventArgs> FollowLink(string uri) { return Load(uri, true); }
 
-        /// <summary>alert, confirm, prompt or beforeunload: the text the page gets back, null when rejected.</summary>
-        public async Task<string> ShowScriptDialog(CoreWebView2ScriptDialogKind kind, string message, string defaultText)
+        /// <summary>alert, confirm, prompt or beforeunload from the page, or from a frame at frameUri:
+        /// the text the page gets back, null when rejected.</summary>
+        public async Task<string> ShowScriptDialog(CoreWebView2ScriptDialogKind kind, string message, string defaultText, string frameUri = null)
         {
-            var args = await Raise(() => ScriptDialogOpening, new CoreWebView2ScriptDialogOpeningEventArgs { Uri = Source, Kind = kind, Message = message, DefaultText = defaultText, ResultText = "" });
+            var args = await Raise(() => ScriptDialogOpening, new CoreWebView2ScriptDialogOpeningEventArgs { Uri = frameUri ?? Source, Kind = kind, Message = message, DefaultText = defaultText, ResultText = "" });
             return args.Accepted ? args.ResultText : null;
         }
 
-        public Task<CoreWebView2PermissionRequestedEventArgs> RequestPermission(CoreWebView2PermissionKind kind, bool userInitiated)
+        /// <summary>A permission request from the page, or from a frame at frameUri.</summary>
+        public Task<CoreWebView2PermissionRequestedEventArgs> RequestPermission(CoreWebView2PermissionKind kind, bool userInitiated, string frameUri = null)
         {
-            return Raise(() => PermissionRequested, new CoreWebView2PermissionRequestedEventArgs { Uri = Source, PermissionKind = kind, IsUserInitiated = userInitiated, SavesInProfile = true });
+            return Raise(() => PermissionRequested, new CoreWebView2PermissionRequestedEventArgs { Uri = frameUri ?? Source, PermissionKind = kind, IsUserInitiated = userInitiated, SavesInProfile = true });
         }
 
         /// <summary>window.open: the new window, if a handler sets one, then loads the address.</summary>
