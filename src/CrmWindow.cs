@@ -459,7 +459,7 @@ internal sealed class CrmWindow : Form
             // A missing target becomes FileNotFoundException, so it gets the "moved or deleted"
             // message and not the generic one.
             if (folder ? !Directory.Exists(target) : !File.Exists(target)) throw new FileNotFoundException();
-            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            Process.Start(SystemHandler(target));
             return;
         }
         catch (FileNotFoundException) { error = folder ? "저장 폴더를 찾을 수 없습니다." : "파일이 이동되었거나 삭제되었습니다."; }
@@ -509,8 +509,18 @@ internal sealed class CrmWindow : Form
         Uri uri;
         if (!Uri.TryCreate(url, UriKind.Absolute, out uri) ||
             (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeMailto)) return;
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        try { Process.Start(SystemHandler(url)); }
         catch (Exception e) { Program.Log(e.Message); }
+    }
+
+    /// <summary>
+    /// Opens a file, folder or address with the system's handler. Mono's shell execute does not
+    /// reach it, so on Unix xdg-open is started directly.
+    /// </summary>
+    static ProcessStartInfo SystemHandler(string target)
+    {
+        if (Environment.OSVersion.Platform != PlatformID.Unix) return new ProcessStartInfo(target) { UseShellExecute = true };
+        return new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false };
     }
 
     void Failure(string message)

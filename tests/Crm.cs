@@ -93,9 +93,11 @@ sealed class Crm : IDisposable
 
     internal static T Await<T>(Task<T> task)
     {
-        Assert.True(task.Wait(30000), "the page's call did not finish");
+        Await((Task)task);
         return task.Result;
     }
+
+    internal static void Await(Task task) { Assert.True(task.Wait(30000), "the page's call did not finish"); }
 
     internal static void Until(Func<bool> condition)
     {
@@ -117,7 +119,7 @@ sealed class Crm : IDisposable
                 List<Control> controls = All(form).ToList();
                 Button target = controls.OfType<Button>().FirstOrDefault(b => b.Text == button && b.Visible);
                 if (target == null || form == Window) continue;
-                if (typed != null) controls.First(c => c is ComboBox || c is TextBox && !((TextBox)c).ReadOnly).Text = typed;
+                if (typed != null) controls.First(c => c is TextBox && !((TextBox)c).ReadOnly || c is ComboBox && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown).Text = typed;
                 texts = string.Join("\n", controls.Select(c => c.Text));
                 target.PerformClick();
                 return true;

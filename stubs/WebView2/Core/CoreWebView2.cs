@@ -199,8 +199,8 @@ namespace Microsoft.Web.WebView2.Core
         /// <summary>Each ShowPrintUI call, in order.</summary>
         public CoreWebView2PrintDialogKind[] PrintRequests { get { lock (printRequests) return printRequests.ToArray(); } }
 
-        /// <summary>The user follows a link: a user-initiated navigation.</summary>
-        public Task<CoreWebView2NavigationStartingEventArgs> FollowLink(string uri) { return Load(uri, true); }
+        /// <summary>The user follows a link, or a script navigates when userInitiated is false.</summary>
+        public Task<CoreWebView2NavigationStartingEventArgs> FollowLink(string uri, bool userInitiated = true) { return Load(uri, userInitiated); }
 
         /// <summary>alert, confirm, prompt or beforeunload from the page, or from a frame at frameUri:
         /// the text the page gets back, null when rejected.</summary>
