@@ -16,7 +16,7 @@ using Xunit;
 /// Points CRM_DATA_DIR at the tests' own folder before any test reads Program's fields, and puts a
 /// recording xdg-open first on PATH as the system's handler.
 /// </summary>
-public sealed class CrmHome
+public sealed class CrmHome : IDisposable
 {
     public CrmHome()
     {
@@ -26,6 +26,8 @@ public sealed class CrmHome
         Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
         Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
+
+    public void Dispose() { Directory.Delete(Crm.Home, true); }
 }
 
 [CollectionDefinition("CRM")]
