@@ -33,7 +33,7 @@ public sealed class CrmHome : IDisposable
 [CollectionDefinition("CRM")]
 public sealed class CrmCollection : ICollectionFixture<CrmHome> { }
 
-/// <summary>Runs a CrmWindow on its own UI thread as Program.Run does, against the stand-in backend.</summary>
+/// <summary>Shows a CrmWindow as Program.Run does, on the tests' one UI thread, against the stand-in backend.</summary>
 sealed class Crm : IDisposable
 {
     internal static readonly string Home = Path.Combine(Path.GetTempPath(), "shcrm-tests-" + Guid.NewGuid().ToString("N"));
