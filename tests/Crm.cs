@@ -23,7 +23,7 @@ public sealed class CrmHome : IDisposable
         Environment.SetEnvironmentVariable("CRM_DATA_DIR", Path.Combine(Crm.Home, "data"));
         string bin = Directory.CreateDirectory(Path.Combine(Crm.Home, "bin")).FullName;
         File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + Crm.Opened + "'\n");
-        Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
+        Assert.True(Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit(30000));
         Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
@@ -53,7 +53,7 @@ sealed class Crm : IDisposable
         Directory.CreateDirectory(Program.StateDir);
         if (Program.ActivateEvent == null) Program.ActivateEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
         Program.Port = port == 0 ? FreePort() : port;
-        Window = (CrmWindow)Loop.Invoke(new Func<CrmWindow>(delegate
+        Window = OnUi(Loop, new Func<CrmWindow>(delegate
         {
             CrmWindow window = new CrmWindow();
             window.FormClosed += delegate { closed.Set(); };
@@ -67,14 +67,20 @@ sealed class Crm : IDisposable
         var created = new TaskCompletionSource<Control>();
         Thread ui = new Thread(delegate()
         {
-            Control control = new Control();
-            control.CreateControl();
-            created.SetResult(control);
-            Application.Run();
+            // The test host swallows a thread's unhandled exception, so a failure here is handed on.
+            try
+            {
+                Control control = new Control();
+                control.CreateControl();
+                created.SetResult(control);
+                Application.Run();
+            }
+            catch (Exception failure) { created.TrySetException(failure); }
         });
         ui.IsBackground = true;
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
+        Assert.True(created.Task.Wait(30000), "the UI thread did not start");
         return created.Task.Result;
     }
 
@@ -91,7 +97,16 @@ sealed class Crm : IDisposable
         return this;
     }
 
-    internal T Run<T>(Func<T> action) { return (T)Window.Invoke(action); }
+    internal T Run<T>(Func<T> action) { return OnUi(Window, action); }
+
+    /// <summary>Invoke, but a UI thread that does not answer, held in a dialog say, fails the test.</summary>
+    static T OnUi<T>(Control control, Func<T> action)
+    {
+        if (!control.InvokeRequired) return action();
+        IAsyncResult call = control.BeginInvoke(action);
+        Assert.True(call.AsyncWaitHandle.WaitOne(30000), "the UI thread did not answer");
+        return (T)control.EndInvoke(call);
+    }
 
     internal static T Await<T>(Task<T> task)
     {

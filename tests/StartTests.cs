@@ -20,7 +20,10 @@ public class StartTests
         if (serverUrl != null) start.EnvironmentVariables["SH_CRM_SERVER_URL"] = serverUrl;
         using (Process process = Process.Start(start))
         {
-            Assert.True(process.WaitForExit(60000));
+            bool exited = process.WaitForExit(60000);
+            // One left running would hold the test run's output open.
+            if (!exited) process.Kill();
+            Assert.True(exited);
             return process.ExitCode;
         }
     }
