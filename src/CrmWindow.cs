@@ -526,6 +526,8 @@ internal sealed class CrmWindow : Form
     void Failure(string message)
     {
         if (closing) return;
+        // The timer would go on ticking inside the dialog's loop and open another one.
+        timer.Stop();
         Program.Log(message);
         if (Program.SmokeReport != null)
             File.WriteAllText(Program.SmokeReport, "FAIL " + message);

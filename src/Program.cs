@@ -58,6 +58,9 @@ static class Program {
             AppDomain.CurrentDomain.AssemblyResolve += delegate(object sender, ResolveEventArgs resolve) {
                 string short_name = new AssemblyName(resolve.Name).Name;
                 if (short_name != "Microsoft.Web.WebView2.Core" && short_name != "Microsoft.Web.WebView2.WinForms") return null;
+                // Both ShCrm and the WinForms assembly ask for the core; the copy already loaded is
+                // handed back, so the two share its types.
+                foreach (Assembly loaded in AppDomain.CurrentDomain.GetAssemblies()) if (loaded.GetName().Name == short_name) return loaded;
                 using (Stream input = typeof(Program).Assembly.GetManifestResourceStream("ShCrm.WebView." + short_name + ".dll")) {
                     if (input == null) throw new FileNotFoundException("WebView2 구성요소가 누락되었습니다.", short_name);
                     using (MemoryStream copy = new MemoryStream()) {
@@ -123,6 +126,8 @@ static class CrmMessage {
     /// afterwards.
     /// </summary>
     internal static bool Show(IWin32Window owner, string title, string message, string acceptLabel, string cancelLabel, TextBox input = null) {
+        using (Font font = new Font("맑은 고딕", 10))
+        using (Font bold = new Font(font, FontStyle.Bold))
         using (Form dialog = new Form()) {
             dialog.Text = "ObmeDex CRM";
             dialog.StartPosition = owner == null ? FormStartPosition.CenterScreen : FormStartPosition.CenterParent;
@@ -131,12 +136,12 @@ static class CrmMessage {
             dialog.MaximizeBox = false;
             dialog.ShowInTaskbar = false;
             dialog.BackColor = Color.White;
-            dialog.Font = new Font("맑은 고딕", 10);
+            dialog.Font = font;
             // The extra 42 pixels of height make room for the input box at y=171; the buttons sit
             // 54 pixels above the bottom edge in both layouts.
             dialog.ClientSize = new Size(472, input == null ? 224 : 266);
             Label brand = new Label { Text = "ObmeDex CRM", ForeColor = Color.FromArgb(8, 123, 139), AutoSize = true, Location = new Point(24, 18) };
-            Label head = new Label { Text = title, ForeColor = Color.FromArgb(25, 60, 80), Font = new Font(dialog.Font, FontStyle.Bold), AutoSize = true, Location = new Point(24, 47) };
+            Label head = new Label { Text = title, ForeColor = Color.FromArgb(25, 60, 80), Font = bold, AutoSize = true, Location = new Point(24, 47) };
             TextBox text = new TextBox { Text = message, Multiline = true, ReadOnly = true, TabStop = false, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.Vertical, BackColor = Color.White, ForeColor = Color.FromArgb(64, 91, 107), Location = new Point(24, 78), Size = new Size(424, 87) };
             Button accept = new Button { Text = acceptLabel, FlatStyle = FlatStyle.Flat, ForeColor = Color.White, BackColor = Color.FromArgb(8, 123, 139), DialogResult = DialogResult.OK, Size = new Size(96, 34), Location = new Point(352, dialog.ClientSize.Height - 54) };
             accept.FlatAppearance.BorderSize = 0;
