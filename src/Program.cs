@@ -56,13 +56,13 @@ static class Program {
             // WebView2 assemblies are embedded resources, so this handler must be attached before
             // Run is entered; any other assembly name falls through to normal probing.
             AppDomain.CurrentDomain.AssemblyResolve += delegate(object sender, ResolveEventArgs resolve) {
-                string short_name = new AssemblyName(resolve.Name).Name;
-                if (short_name != "Microsoft.Web.WebView2.Core" && short_name != "Microsoft.Web.WebView2.WinForms") return null;
+                string shortName = new AssemblyName(resolve.Name).Name;
+                if (shortName != "Microsoft.Web.WebView2.Core" && shortName != "Microsoft.Web.WebView2.WinForms") return null;
                 // Both ShCrm and the WinForms assembly ask for the core; the copy already loaded is
                 // handed back, so the two share its types.
-                foreach (Assembly loaded in AppDomain.CurrentDomain.GetAssemblies()) if (loaded.GetName().Name == short_name) return loaded;
-                using (Stream input = typeof(Program).Assembly.GetManifestResourceStream("ShCrm.WebView." + short_name + ".dll")) {
-                    if (input == null) throw new FileNotFoundException("WebView2 구성요소가 누락되었습니다.", short_name);
+                foreach (Assembly loaded in AppDomain.CurrentDomain.GetAssemblies()) if (loaded.GetName().Name == shortName) return loaded;
+                using (Stream input = typeof(Program).Assembly.GetManifestResourceStream("ShCrm.WebView." + shortName + ".dll")) {
+                    if (input == null) throw new FileNotFoundException("WebView2 구성요소가 누락되었습니다.", shortName);
                     using (MemoryStream copy = new MemoryStream()) {
                         input.CopyTo(copy);
                         return Assembly.Load(copy.ToArray());
