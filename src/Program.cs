@@ -69,12 +69,12 @@ static class Program {
                     }
                 }
             };
-            string machineId;
+            string dataDirId;
             using (SHA256 hash = SHA256.Create())
-                machineId = BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(DataDir.ToLowerInvariant()))).Replace("-", "").Substring(0, 24);
+                dataDirId = BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(DataDir.ToLowerInvariant()))).Replace("-", "").Substring(0, 24);
             bool first;
-            using (Mutex mutex = new Mutex(true, "Local\\SHCRMDesktop-" + machineId, out first))
-            using (ActivateEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\SHCRMActivate-" + machineId)) {
+            using (Mutex mutex = new Mutex(true, "Local\\SHCRMDesktop-" + dataDirId, out first))
+            using (ActivateEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\SHCRMActivate-" + dataDirId)) {
                 // A second launch only signals the running instance through the auto-reset event
                 // and exits with 0; it never opens its own window.
                 if (!first) { ActivateEvent.Set(); return 0; }
