@@ -566,7 +566,7 @@ internal sealed class CrmWindow : Form
                     try { backend.StandardInput.WriteLine("STOP"); backend.StandardInput.Flush(); }
                     catch (IOException x) { Program.Log(x.Message); }
                     status.SetStage(42);
-                    exited = await Task.Run(new Func<bool>(WaitForBackendStop));
+                    exited = await Task.Run(WaitForBackendStop);
                 }
             }
             catch (Exception x) { exited = false; Program.Log(x.Message); }
